@@ -112,7 +112,7 @@ public sealed class TunnelClient
         // payload.
         TunnelPacket registerPacket =
             ProtocolExtensions.Create(
-                MessageType.RegisterTunnel,
+                MessageType.RegisterTunnels,
                 0,
                 0,
                 serializedTunnels
