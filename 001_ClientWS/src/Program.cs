@@ -39,9 +39,16 @@ class Program
                     configuration.Tunnels
                 );
 
-            // Returns when the server is unreachable or the session ends; both cases loop back
-            // after the pause.
-            await client.RunAsync();
+            // Returns when the server is unreachable or the session ends, and throws when a send
+            // fails mid-session; all cases loop back after the pause.
+            try
+            {
+                await client.RunAsync();
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Errore sessione: " + ex.Message);
+            }
 
             // Fixed two-second pause keeps a down server from being retried in a tight loop.
             Thread.Sleep(2000);

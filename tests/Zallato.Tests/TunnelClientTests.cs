@@ -105,6 +105,11 @@ public sealed class TunnelClientTests : IDisposable
 
         await SendAsync(ws, MessageType.CloseConnection, 1, 7);
         Assert.Equal(0, await stream.ReadAsync(buffer).AsTask().WaitAsync(Timeout));
+
+        await SendAsync(ws, MessageType.OpenConnection, 1, 8);
+        (await _local.AcceptTcpClientAsync().WaitAsync(Timeout)).Close();
+        TunnelPacket closed = await ReceiveAsync(ws);
+        Assert.Equal((MessageType.CloseConnection, (ushort)1, 8), (closed.Type, closed.TunnelId, closed.ConnectionId));
     }
 
     [Fact]

@@ -89,9 +89,18 @@ Console.WriteLine(
                     _cts.Token
                 );
 
-                // Zero bytes means the local peer closed; the loop ends and Close runs.
+                // Zero bytes means the local peer closed; the server is told, the loop ends and
+                // Close runs.
                 if (bytes == 0)
                 {
+                    await _sendPacket(
+                        ProtocolExtensions.Create(
+                            MessageType.CloseConnection,
+                            _tunnelId,
+                            _connectionId
+                        )
+                    );
+
                     break;
                 }
 

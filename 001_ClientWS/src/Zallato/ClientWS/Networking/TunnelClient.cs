@@ -31,6 +31,8 @@ public sealed class TunnelClient
 
     private ClientWebSocket? _ws;
 
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
+
     /// <summary>
     /// Guarded by lock because forwarders' background read loops run alongside the receive loop.
     /// </summary>
@@ -328,7 +330,8 @@ Console.WriteLine(
 
     /// <summary>
     /// Shared by the receive loop and every forwarder's read loop, so sends from different threads
-    /// can overlap on the same socket.
+    /// take turns on the socket. A CloseConnection, sent when a local peer closes, first drops its
+    /// forwarder from the map.
     /// </summary>
     private async Task SendPacketAsync(
         TunnelPacket packet)
@@ -349,12 +352,31 @@ Console.WriteLine(
 
         byte[] data = ms.ToArray();
 
-        await _ws.SendAsync(
-            new ArraySegment<byte>(data),
-            WebSocketMessageType.Binary,
-            true,
-            CancellationToken.None
-        );
+        if (packet.Type == MessageType.CloseConnection)
+        {
+            lock (_connections)
+            {
+                _connections.Remove(
+                    packet.ConnectionId
+                );
+            }
+        }
+
+        await _sendLock.WaitAsync();
+
+        try
+        {
+            await _ws.SendAsync(
+                new ArraySegment<byte>(data),
+                WebSocketMessageType.Binary,
+                true,
+                CancellationToken.None
+            );
+        }
+        finally
+        {
+            _sendLock.Release();
+        }
     }
 
     /// <summary>
