@@ -387,13 +387,13 @@ Console.WriteLine(
         ReceivePacketAsync(
             WebSocket ws)
     {
-        bool ctrl = true;
+        bool receiving = true;
 
         using MemoryStream ms = new MemoryStream();
 
         byte[] buffer = new byte[65536];
 
-        while (ctrl)
+        while (receiving)
         {
             try
             {
@@ -430,7 +430,7 @@ Console.WriteLine(
             {
                 // On a receive error the bytes gathered so far are still passed to
                 // TunnelPacket.ReadAsync.
-                ctrl = false;
+                receiving = false;
 
                 Console.WriteLine("Disc 1: " + ex.Message);
             }
