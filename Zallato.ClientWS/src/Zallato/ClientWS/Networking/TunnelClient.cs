@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using Zallato.Protocol;
 using Zallato.ClientWS.Models;
 
-using TunnelConfiguration =
-    Zallato.ClientWS.Models.TunnelConfiguration;
-
 namespace Zallato.ClientWS.Networking;
 
 /// <summary>
