@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text.Json;
 
 namespace Zallato.ClientWS.Configuration;
@@ -84,7 +85,7 @@ public static class ConfigurationLoader
             }
 
             if (tunnel.PublicPort <= 0 ||
-                tunnel.PublicPort > 65535)
+                tunnel.PublicPort > IPEndPoint.MaxPort)
             {
                 throw new Exception(
                     $"Porta pubblica non valida: {tunnel.PublicPort}"
@@ -99,7 +100,7 @@ public static class ConfigurationLoader
             }
 
             if (tunnel.TargetPort <= 0 ||
-                tunnel.TargetPort > 65535)
+                tunnel.TargetPort > IPEndPoint.MaxPort)
             {
                 throw new Exception(
                     $"Porta interna non valida per il tunnel {tunnel.TunnelId}: {tunnel.TargetPort}"
